@@ -116,6 +116,33 @@ public sealed class Loc : INotifyPropertyChanged
         NameSource.Qv()), new LanguageOption(NameSource.QW(), NameSource.Qw()), new LanguageOption(NameSource.QX(), NameSource.Qx()), new LanguageOption(NameSource.QY(), NameSource.Qy())
     };
     public static IReadOnlyList<LanguageOption> Options => options;
+    // Keys of the shell's texts, read as Loc.Current[Loc.Current.X] or Format(Loc.Current.X, ...).
+    public string NoServerSelected => "launch.no_server";
+    public string Connecting => "launch.connecting";
+    public string PickNick => "launch.pick_nick";
+    public string MissingGameDir => "launch.missing_game_dir";
+    public string FetchingModList => "launch.fetching_mods";
+    public string SteamInitFailed => "launch.steam_failed";
+    public string Launching => "launch.launching";
+    public string WaitingForGame => "launch.waiting_game";
+    public string Playing => "launch.playing";
+    public string GameDidNotStart => "launch.game_not_started";
+    public string DownloadCancelled => "launch.download_cancelled";
+    public string CdnModFailed => "launch.cdn_mod_failed";
+    public string ModReady => "launch.mod_ready";
+    public string ModProgress => "launch.mod_progress";
+    public string PingingServer => "launch.pinging";
+    public string UpdateAvailable => "update.available";
+    public string RestartingLauncher => "update.restarting";
+    public string ServerHistoryTitle => "history.title";
+    public string FavoritesEmptyTitle => "favorites.empty.title";
+    public string FavoritesEmptyHint => "favorites.empty.hint";
+    public string HistoryEmptyTitle => "history.empty.title";
+    public string HistoryEmptyHint => "history.empty.hint";
+    public string SelectLan => "servers.select";
+    public string Version => "app.version";
+    /// <summary>Joins the names of a list in a message.</summary>
+    public string ListSeparator => ", ";
     public string this[string key]
     {
         get

@@ -48,6 +48,10 @@ public sealed class Ar16ServerMod
 
 public sealed class Ar16ModsClient : IDisposable
 {
+    /// <summary>The catalog's <c>source</c> values: a Steam Workshop item, or files on the CDN.</summary>
+    public const string WorkshopSource = "workshop";
+    public const string CdnSource = "cdn";
+
     private readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(10) };
 
     /// <summary>
