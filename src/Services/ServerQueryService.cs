@@ -303,7 +303,7 @@ public sealed class ServerQueryService
 
         using var content = new FormUrlEncodedContent(form);
         using HttpResponseMessage resp = await WorkshopHttp.PostAsync(
-            "https://api.steampowered.com/IPublishedFileService/GetDetails/v1/",
+            (Environment.GetEnvironmentVariable("SOLNOMEX_STEAM_API_URL") ?? "https://api.steampowered.com") + "/IPublishedFileService/GetDetails/v1/",
             content, ct);
         resp.EnsureSuccessStatusCode();
 

@@ -94,8 +94,8 @@ public sealed class ShellViewModel : ObservableObject
         OnPropertyChanged(nameof(IsSettings));
         OnPropertyChanged(nameof(IsLaunch)); OnPropertyChanged(nameof(IsInfo));
         OnPropertyChanged(nameof(IsServersSection)); OnPropertyChanged(nameof(IsSaved));
-        // The direct-connect fields depend on the current page as well as on saved data, so they
-        // are re-raised on every page change.
+        // The direct-connect fields and the saved lists' empty state depend on the current page as
+        // well as on saved data, so they are re-raised on every page change.
         RefreshSelectionState();
     }
 
@@ -105,6 +105,9 @@ public sealed class ShellViewModel : ObservableObject
         OnPropertyChanged("DirectAddress");
         OnPropertyChanged("DirectAddressError");
         OnPropertyChanged("CanPlayDirect");
+        OnPropertyChanged(nameof(ShowSavedEmpty));
+        OnPropertyChanged(nameof(SavedEmptyTitle));
+        OnPropertyChanged(nameof(SavedEmptyText));
     }
 
     private void ToggleFavorite(MasterServer server)
@@ -324,7 +327,7 @@ public sealed class ShellViewModel : ObservableObject
             await LaunchAsync(server);
     }
 
-    private static MasterServer? ParseAddress(string address)
+    internal static MasterServer? ParseAddress(string address)
     {
         var colon = address.LastIndexOf(':');
         // Uses the last colon so only the trailing port is split off. A missing colon, a colon at
