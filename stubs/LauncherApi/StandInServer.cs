@@ -158,10 +158,13 @@ public sealed class StandInServer : IDisposable
     }
 
     // The server's mod catalog: its Workshop items, then its CDN mods with their manifests.
+    // A listed server without an entry in mods.json runs no mods: an empty list; an unlisted one, 404.
     private (int, byte[]) Catalog(System.Collections.Specialized.NameValueCollection q)
     {
         if (q["server_key"] != ServerKey) return (403, []);
-        if (Read("mods.json", "{}")[q["ip"] ?? ""] is not { } entry) return (404, []);
+        var ip = q["ip"] ?? "";
+        var entry = Read("mods.json", "{}")[ip] ?? (Servers().Any(s => Str(s, "addr") == ip) ? new JsonObject() : null);
+        if (entry is null) return (404, []);
         var workshop = Read("workshop.json", "{}");
         var mods = new JsonArray();
         foreach (var id in Ids(entry))

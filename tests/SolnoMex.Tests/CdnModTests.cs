@@ -49,6 +49,8 @@ public class CdnModTests
     {
         using var catalogClient = new Ar16ModsClient();
 
-        Assert.Null(await catalogClient.GetServerModsAsync("127.0.0.1", 27220, CancellationToken.None));
+        Assert.Null(await catalogClient.GetServerModsAsync("127.0.0.1", 27290, CancellationToken.None));
+        // A listed server that runs no mods gets an empty list, not null.
+        Assert.Empty((await catalogClient.GetServerModsAsync("127.0.0.1", 27220, CancellationToken.None))!);
     }
 }
