@@ -85,7 +85,7 @@ public sealed class ServerQueryService
         if (reply[0] == 0xFF && reply[1] == 0xFF && reply[2] == 0xFF && reply[3] == 0xFF)
             return reply; // single-packet reply
 
-        if (reply[0] == 0xFF && reply[1] == 0xFF && reply[2] == 0xFF && reply[3] == 0xFE && reply.Length >= 12)
+        if (reply[0] == 0xFE && reply[1] == 0xFF && reply[2] == 0xFF && reply[3] == 0xFF && reply.Length >= 12)
             return TransactMultiPacket(udp, reply);
 
         return null;
@@ -108,7 +108,7 @@ public sealed class ServerQueryService
             byte[] packet = udp.Receive(ref anyEp);
             // A packet that is too short or lacks the split marker ends collection early; any
             // chunk slot still empty then makes the whole reply null.
-            if (packet.Length < 12 || packet[3] != 0xFE) break;
+            if (packet.Length < 12 || packet[0] != 0xFE) break;
             if (StoreChunk(chunks, packet)) received++;
         }
 
@@ -267,7 +267,7 @@ public sealed class ServerQueryService
         {
             namesById = await ResolveNamesFromSteamApiAsync(mods, ct);
         }
-        catch
+        catch when (!ct.IsCancellationRequested)
         {
             return mods;
         }

@@ -189,6 +189,7 @@ public sealed class SettingsViewModel : ObservableObject
         _store.Save();
         // Raised again so the language list re-reads its display text.
         OnPropertyChanged(nameof(Languages));
+        OnPropertyChanged(nameof(SelectedLanguage));
         OnPropertyChanged(nameof(IsRussian));
         OnPropertyChanged(nameof(IsEnglish));
     }

@@ -94,17 +94,13 @@ public sealed class ShellViewModel : ObservableObject
         OnPropertyChanged(nameof(IsSettings));
         OnPropertyChanged(nameof(IsLaunch)); OnPropertyChanged(nameof(IsInfo));
         OnPropertyChanged(nameof(IsServersSection)); OnPropertyChanged(nameof(IsSaved));
-        // The direct-connect fields and the saved lists' empty state depend on the current page as
-        // well as on saved data, so they are re-raised on every page change.
+        // The saved lists' empty state depends on the current page as well as on saved data, so it
+        // is re-raised on every page change.
         RefreshSelectionState();
     }
 
     private void RefreshSelectionState()
     {
-        OnPropertyChanged("DirectAddressChips");
-        OnPropertyChanged("DirectAddress");
-        OnPropertyChanged("DirectAddressError");
-        OnPropertyChanged("CanPlayDirect");
         OnPropertyChanged(nameof(ShowSavedEmpty));
         OnPropertyChanged(nameof(SavedEmptyTitle));
         OnPropertyChanged(nameof(SavedEmptyText));
@@ -257,8 +253,8 @@ public sealed class ShellViewModel : ObservableObject
         catch
         {
             // Ошибка проверки или установки обновления не должна мешать запуску игры.
-            if (Current == Page.Launch) Current = Page.Servers;
         }
+        if (Current == Page.Launch) Current = Page.Servers;
 
         ResolveGameDir();
 

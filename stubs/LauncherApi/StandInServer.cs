@@ -279,7 +279,7 @@ public sealed class StandInServer : IDisposable
             reply.AddRange([(byte)(i + 1), (byte)parts.Length, 0, .. parts[i], 0]);
         // A split reply: id, packet count, index and size before each piece.
         var pieces = reply.Chunk(PacketSize).ToArray();
-        return pieces.Select((p, i) => (byte[])[0xFF, 0xFF, 0xFF, 0xFE, 1, 0, 0, 0, (byte)pieces.Length, (byte)i,
+        return pieces.Select((p, i) => (byte[])[0xFE, 0xFF, 0xFF, 0xFF, 1, 0, 0, 0, (byte)pieces.Length, (byte)i,
             PacketSize, 0, .. p]).ToArray();
     }
 
