@@ -25,63 +25,13 @@ public sealed class Loc : INotifyPropertyChanged
     private Loc()
     {
     }
-    private PropertyChangedEventHandler propertyChanged;
     /// <summary>
-    /// Subscribe and unsubscribe swap the delegate with a compare-and-exchange loop, retrying when
-    /// another thread changed the list in between, so concurrent add or remove never loses a
-    /// handler.
+    /// Field-like events: their compiled subscribe and unsubscribe swap the delegate with a
+    /// compare-and-exchange loop, retrying when another thread changed the list in between, so
+    /// concurrent add or remove never loses a handler.
     /// </summary>
-    public event PropertyChangedEventHandler PropertyChanged
-    {
-        add
-        {
-            var value2 = propertyChanged;
-            PropertyChangedEventHandler value3;
-            do
-            {
-                value3 = value2;
-                var value4 = (PropertyChangedEventHandler)Delegate.Combine(value3, value);
-                value2 = System.Threading.Interlocked.CompareExchange(ref propertyChanged, value4, value3);
-            } while (value2 != value3);
-        }
-        remove
-        {
-            var value2 = propertyChanged;
-            PropertyChangedEventHandler value3;
-            do
-            {
-                value3 = value2;
-                var value4 = (PropertyChangedEventHandler)Delegate.Remove(value3, value);
-                value2 = System.Threading.Interlocked.CompareExchange(ref propertyChanged, value4, value3);
-            } while (value2 != value3);
-        }
-    }
-    private Action languageChanged;
-    public event Action LanguageChanged
-    {
-        add
-        {
-            var value2 = languageChanged;
-            Action value3;
-            do
-            {
-                value3 = value2;
-                var value4 = (Action)Delegate.Combine(value3, value);
-                value2 = System.Threading.Interlocked.CompareExchange(ref languageChanged, value4, value3);
-            } while (value2 != value3);
-        }
-        remove
-        {
-            var value2 = languageChanged;
-            Action value3;
-            do
-            {
-                value3 = value2;
-                var value4 = (Action)Delegate.Remove(value3, value);
-                value2 = System.Threading.Interlocked.CompareExchange(ref languageChanged, value4, value3);
-            } while (value2 != value3);
-        }
-    }
+    public event PropertyChangedEventHandler? PropertyChanged;
+    public event Action? LanguageChanged;
     /// <summary>
     /// Setting an unknown or null code selects the default language; a known code is stored
     /// lower-cased. Events fire only when the stored value actually changes, so setting the same
@@ -92,17 +42,17 @@ public sealed class Loc : INotifyPropertyChanged
         get => language;
         set
         {
-            var text = Normalize(value);
-            if (!(language == text))
+            var code = Normalize(value);
+            if (language != code)
             {
-                language = text;
+                language = code;
                 // Two property names are raised so that bindings on the language and bindings
                 // through the indexer both refresh; the string-keyed indexer bindings made by
                 // TrExtension need the second notification to re-read their texts.
-                propertyChanged?.Invoke(this, new PropertyChangedEventArgs(NameSource.QS()));
-                propertyChanged?.Invoke(this, new PropertyChangedEventArgs(NameSource.fN()));
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(NameSource.QS()));
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(NameSource.fN()));
                 // Raised after the field is updated, so handlers read the new language.
-                languageChanged?.Invoke();
+                LanguageChanged?.Invoke();
             }
         }
     }
@@ -139,7 +89,7 @@ public sealed class Loc : INotifyPropertyChanged
     public string FavoritesEmptyHint => "favorites.empty.hint";
     public string HistoryEmptyTitle => "history.empty.title";
     public string HistoryEmptyHint => "history.empty.hint";
-    public string SelectLan => "servers.select";
+    public string SelectServer => "servers.select";
     public string Version => "app.version";
     /// <summary>Joins the names of a list in a message.</summary>
     public string ListSeparator => ", ";
@@ -202,15 +152,10 @@ public static class Strings
 [MarkupExtensionReturnType(typeof(object))]
 public sealed class TrExtension : MarkupExtension
 {
-    private string key;
     public TrExtension() => Key = string.Empty;
     public TrExtension(string key) => Key = key;
     [ConstructorArgument("key")]
-    public string Key
-    {
-        get => key;
-        set => key = value;
-    }
+    public string Key { get; set; }
     /// <summary>
     /// Builds a one-way binding to the indexer on Loc.Current for this key, so the element updates
     /// when the language changes. An empty key binds to an empty index and so shows an empty text

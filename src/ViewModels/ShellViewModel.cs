@@ -163,7 +163,7 @@ public sealed class ShellViewModel : ObservableObject
 
     public MasterServer? Selected => List.Selected;
     public bool HasSelection => List.Selected != null;
-    public string SelectedTitle => List.Selected?.Name ?? Loc.Current[Loc.Current.SelectLan];
+    public string SelectedTitle => List.Selected?.Name ?? Loc.Current[Loc.Current.SelectServer];
     public string VersionText => Loc.Current.Format(Loc.Current.Version, RosterVersion.Live.Version);
 
     // -----------------------------------------------------------------

@@ -17,7 +17,7 @@ public class LocTests
             var (key, text) = KeyMap2.Mappings.First();
             Assert.Equal(text, loc[key]);
 
-            Assert.Equal("Select a server", loc[loc.SelectLan]);
+            Assert.Equal("Select a server", loc[loc.SelectServer]);
             Assert.Equal("no.such.key", loc["no.such.key"]);
             Assert.Equal("Version 1.2", loc.Format(loc.Version, "1.2"));
         }
