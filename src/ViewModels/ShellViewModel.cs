@@ -146,7 +146,7 @@ public sealed class ShellViewModel : ObservableObject
     // --- обзорный HUD внизу ---------------------------------------
 
     public string HistoryLead =>
-        Loc.Current.Format(Loc.Current.ServerHistoryTitle, 50);
+        Loc.Current.Format(Loc.Current.ServerHistoryTitle, UserDataStore.HistoryLimit);
 
     /// <summary>
     /// The empty-state text follows the active tab: favourites on the favourites page, history on
@@ -441,10 +441,10 @@ public sealed class ShellViewModel : ObservableObject
                     if (!_steam.IsReady && !_steam.Initialize())
                         throw new InvalidOperationException(Loc.Current[Loc.Current.SteamInitFailed]);
 
-                    var mods = ServerDetailViewModel.GetQueryPorts(server);
-                    var current = await FetchWorkshopModsAsync(server.Ip, mods, settings, cancellation.Token);
+                    var queryPorts = ServerDetailViewModel.GetQueryPorts(server);
+                    var mods = await FetchWorkshopModsAsync(server.Ip, queryPorts, settings, cancellation.Token);
 
-                    paths = await _steam.EnsureModsAsync(current, ReportMod(), cancellation.Token);
+                    paths = await _steam.EnsureModsAsync(mods, ReportMod(), cancellation.Token);
                 }
             }
 
@@ -519,18 +519,18 @@ public sealed class ShellViewModel : ObservableObject
 
         var result = new Dictionary<Ar16ServerMod, string>();
 
-        var official = catalog.Where(IsWorkshopMod).ToList();
-        if (official.Count > 0)
+        var workshop = catalog.Where(IsWorkshopMod).ToList();
+        if (workshop.Count > 0)
         {
             if (!_steam.IsReady && !_steam.Initialize())
                 throw new InvalidOperationException(Loc.Current[Loc.Current.SteamInitFailed]);
             // ulong.Parse cannot throw here because IsWorkshopMod already accepted only ids that
             // TryParse reads.
-            var mods = official.Select(m => new WorkshopMod { Id = ulong.Parse(m.WorkshopId), Name = m.DisplayName }).ToList();
+            var mods = workshop.Select(m => new WorkshopMod { Id = ulong.Parse(m.WorkshopId), Name = m.DisplayName }).ToList();
             var paths = await _steam.EnsureModsAsync(mods, ReportMod(), cancellation);
             // EnsureModsAsync is read back by index, so its result must line up one-to-one with
             // the order of the mods passed in; a shorter list would throw here.
-            for (var i = 0; i < official.Count; i++) result[official[i]] = paths[i];
+            for (var i = 0; i < workshop.Count; i++) result[workshop[i]] = paths[i];
         }
 
         var cdn = catalog.Where(IsDownloadableMod).ToList();
@@ -555,7 +555,7 @@ public sealed class ShellViewModel : ObservableObject
                 state.ModName, state.Index + 1, state.Total);
         });
 
-    private async Task<IReadOnlyList<WorkshopMod>> FetchWorkshopModsAsync(string host, int[] workshopIds,
+    private async Task<IReadOnlyList<WorkshopMod>> FetchWorkshopModsAsync(string host, int[] queryPorts,
                                                                           LauncherSettings settings,
                                                                           CancellationToken cancellation)
     {
@@ -567,14 +567,14 @@ public sealed class ShellViewModel : ObservableObject
             cancellation.ThrowIfCancellationRequested();
             try
             {
-                var current = await _serverQuery.GetServerModsAsync(host, workshopIds, cancellation);
+                var mods = await _serverQuery.GetServerModsAsync(host, queryPorts, cancellation);
                 // A successful answer is cached in settings with an ISO 8601 UTC time stamp ("o"
                 // format) and saved immediately.
-                settings.CachedMods = current.ToList();
+                settings.CachedMods = mods.ToList();
                 settings.CachedModsUtc = DateTime.UtcNow.ToString("o");
                 _store.Save();
                 IsWaitingForServer = false;
-                return current;
+                return mods;
             }
             catch (ServerUnreachableException)
             {
