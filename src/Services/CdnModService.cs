@@ -15,7 +15,7 @@ public sealed class CdnModService : IDisposable
     private const string MarkerFile = ".prirerex-manifest";
     private static readonly Regex FolderPattern = new(
         "^[A-Za-z0-9_-]+$", RegexOptions.CultureInvariant);
-    private readonly HttpClient http = new() { Timeout = TimeSpan.FromSeconds(60) };
+    private readonly HttpClient http = new() { Timeout = OperationTimeout };
     private static readonly TimeSpan OperationTimeout = TimeSpan.FromSeconds(60);
 
     // On-disk parent folder for all downloaded server mods under
@@ -184,7 +184,7 @@ public sealed class CdnModService : IDisposable
             var buffer = new byte[81_920];
             ulong total = 0;
             // The timeout limits each read rather than the whole download: every successful read
-            // at 171 restarts the 60 second window, so a slow but steady file can run past it.
+            // restarts the 60 second window, so a slow but steady file can run past it.
             attempt.CancelAfter(OperationTimeout);
             while (true)
             {

@@ -92,19 +92,19 @@ public sealed class MasterListClient : IDisposable
         {
             // Fall through to local aggregation.
         }
-        return await CoreManualAsync(token);
+        return await AggregateFacetsAsync(token);
     }
 
     /// <summary>
     /// Builds facets from player-occupied servers only, so empty servers never count toward any map
     /// or version; player totals stay 0 here.
     /// </summary>
-    private async Task<ServerFacets> CoreManualAsync(CancellationToken token)
+    private async Task<ServerFacets> AggregateFacetsAsync(CancellationToken token)
     {
         var maps = new Dictionary<string, MapFacet>(StringComparer.OrdinalIgnoreCase);
         var versions = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
 
-        var filter = new ServerFilter { MinPlayers = 1, Sort = "players" };
+        var filter = new ServerFilter { MinPlayers = 1, Sort = Constants.ServerSortPlayers };
         int offset = 0;
         int total = 1;
         while (offset < total)

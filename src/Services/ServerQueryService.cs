@@ -214,8 +214,8 @@ public sealed class ServerQueryService
         int p = 0;
         if (data.Length < 5) return null;
 
-        int b5 = data[p++];
-        if (b5 != 0x02 && b5 != 0x03) return null;
+        int protocolVersion = data[p++];
+        if (protocolVersion != 0x02 && protocolVersion != 0x03) return null;
 
         p++;
 

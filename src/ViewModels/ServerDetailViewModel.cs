@@ -196,15 +196,15 @@ namespace SolnoMex.ViewModels
         internal static int[] GetQueryPorts(MasterServer server)
         {
             var ports = new List<int>();
-            static void Add(int port, ref List<int> list)
+            static void Add(int port, List<int> list)
             {
                 if (port > 0 && !list.Contains(port)) list.Add(port);
             }
 
-            Add(server.QueryPort, ref ports);
-            foreach (int fallback in AppConfig.FallbackQueryPorts) Add(fallback, ref ports);
-            Add(server.GamePort + 1, ref ports);
-            Add(server.GamePort, ref ports);
+            Add(server.QueryPort, ports);
+            foreach (int fallback in AppConfig.FallbackQueryPorts) Add(fallback, ports);
+            Add(server.GamePort + 1, ports);
+            Add(server.GamePort, ports);
             return ports.ToArray();
         }
 
